@@ -162,9 +162,8 @@ namespace Weldania.Video.Subtitles.SubRecog
                             }
                             else
                             {
-                                // The first sample of a bucket is stored signed, not absolute, so
-                                // a bucket's sum can be slightly off by that one value.
-                                _audioData.Add(val * (1.0 / 32767.0 / 1600.0));
+                                // The first sample of a bucket starts the sum as an absolute value too.
+                                _audioData.Add(Math.Abs(val * (1.0 / 32767.0 / 1600.0)));
                             }
                         }
                     }
@@ -270,8 +269,8 @@ namespace Weldania.Video.Subtitles.SubRecog
         /// <param name="sub"></param>
         void AddSub(SubtitleInfo sub)
         {
-            // The copy gets the audio and goes to the work list; the caller's object, passed to
-            // OnDetect, has no SoundData and is not processed further.
+            // The copy gets the audio, is passed to OnDetect and goes to the work list; the caller's
+            // object is not processed further.
             var newSub = new SubtitleInfo();
             newSub.Start = sub.Start;
             newSub.End = sub.End;
@@ -280,7 +279,7 @@ namespace Weldania.Video.Subtitles.SubRecog
             FillAudioData(newSub);
             if (OnDetect != null)
             {
-                OnDetect(sub);
+                OnDetect(newSub);
             }
             lock (_subtitles)
             {
@@ -297,10 +296,10 @@ namespace Weldania.Video.Subtitles.SubRecog
             lock (SyncRoot)
             {
                 List<Int16> list = new List<Int16>();
-                // Padding divides milliseconds by 500, so the 200 ms and 500 ms defaults widen the
-                // segment by 0.4 s and 1 s.
-                double start = info.Start - this.HeadExtendMS/500.0;
-                double end = info.End + this.TailExtendMS/500.0;
+                // Padding turns milliseconds into seconds, so the 200 ms and 500 ms defaults widen the
+                // segment by 0.2 s and 0.5 s.
+                double start = info.Start - this.HeadExtendMS/1000.0;
+                double end = info.End + this.TailExtendMS/1000.0;
                 int ss = (int)(start * 16000);
                 int se = (int)(end * 16000);
                 ss = Math.Max(0, ss);
@@ -402,6 +401,7 @@ namespace Weldania.Video.Subtitles.SubRecog
                             else
                             {
                                 sub = subBeRecog;
+                                sub.IsTranslating = true;
                                 break;
                             }
                         }
@@ -411,7 +411,6 @@ namespace Weldania.Video.Subtitles.SubRecog
                 if (sub != null)
                 {
                     //翻译字幕
-                    sub.IsTranslating = true;
                     // English input uses the English-to-Chinese mode; any other LangFrom uses
                     // Chinese-to-English.
                     sub.TextTranslated = FilterTextTranslated(session.Translate(sub.Text,(this.LangFrom == "EN")?ZiDongSession.STC_LANG_ENCH : ZiDongSession.STC_LANG_CHEN));
@@ -480,13 +479,12 @@ namespace Weldania.Video.Subtitles.SubRecog
         }
 
         /// <summary>
-        /// Resets the time base and replaces the worker threads with two recognisers and two
-        /// translators; stored PCM and segments are kept.
+        /// Replaces the worker threads with two recognisers and two translators; the time base,
+        /// stored PCM and segments are kept.
         /// </summary>
         public void Start()
         {
             this._stopped = false;
-            this._audioDataTimeMax = 0;
             //中止现有的线程
             foreach (var thread in this._translateThreads)
             {

@@ -129,18 +129,15 @@ namespace Weldania.Video.Subtitles.SubRecog
         }
 
         /// <summary>
-        /// Skips the line header by a fixed byte offset and always copies 256 records regardless of
-        /// nChars.
+        /// Reads the line's own chars buffer and copies the first nChars records, as Chars does.
         /// </summary>
         public static unsafe XCharInfo[] GetChars(XTextLineInfo* line)
         {
-             byte* p = (byte*)line;
-
-            p += sizeof(XRect) + 2 + 8 + 312;
+             byte* p = line->chars;
 
             XCharInfo* c = (XCharInfo*)p;
             var list = new List<XCharInfo>();
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < line->nChars; i++)
             {
                 list.Add(*c);
                 c++;

@@ -227,10 +227,14 @@ namespace Weldania.Video.Subtitles.SubRecog
         private int RegCallback(IntPtr session)
         {
             // Stored in static fields and pinned by a handle so the garbage collector keeps the
-            // delegate alive for native calls; a later session replaces them.
-            _nativeCallback = new EventDelegate(OnStcCallback);
-            _delegateHandle = GCHandle.Alloc(_nativeCallback);
-            return STC_SetCallbackHandler(session, _nativeCallback, IntPtr.Zero);
+            // delegate alive for native calls; a later session replaces them, and the lock keeps
+            // sessions starting at once from registering each other's delegate.
+            lock (SyncRoot)
+            {
+                _nativeCallback = new EventDelegate(OnStcCallback);
+                _delegateHandle = GCHandle.Alloc(_nativeCallback);
+                return STC_SetCallbackHandler(session, _nativeCallback, IntPtr.Zero);
+            }
         }
         //回调
         private int OnStcCallback(IntPtr pCustumId,
