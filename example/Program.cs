@@ -50,7 +50,7 @@ namespace Weldania.Video.Subtitles.SubRecog.Example
             {
                 for (int i = 0; i < pcm.Length; i += 3200)
                 {
-                    recog.Receive(pcm.Skip(i).Take(3200).ToArray());
+                    recog.Receive(pcm[i..Math.Min(i + 3200, pcm.Length)]);
                 }
                 SpinWait.SpinUntil(() => detected.All(sub => sub.IsTranslated), 60000);
             }

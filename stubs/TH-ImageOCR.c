@@ -92,11 +92,13 @@ XTextInfo *WT_ExtractInfo(unsigned char **rows, uint32_t imgWidth, uint32_t imgH
         if (rect.Bottom < area.Bottom) area.Bottom = rect.Bottom;
     }
 
-    //有墨迹的连续行为一个文本行
+    //每行只查一次墨迹, 有墨迹的连续行为一个文本行
+    char *inkRows = calloc(area.Bottom > area.Top ? area.Bottom - area.Top : 1, 1);
     int lines = 0;
     for (int y = area.Top; y < area.Bottom; y++)
     {
-        if (rowHasInk(rows, area, y) && (y == area.Top || !rowHasInk(rows, area, y - 1))) lines++;
+        inkRows[y - area.Top] = rowHasInk(rows, area, y);
+        if (inkRows[y - area.Top] && (y == area.Top || !inkRows[y - area.Top - 1])) lines++;
     }
 
     XTextInfo *info = calloc(1, sizeof(XTextInfo) + lines * sizeof(XTextLineInfo));
@@ -110,10 +112,10 @@ XTextInfo *WT_ExtractInfo(unsigned char **rows, uint32_t imgWidth, uint32_t imgH
     XTextLineInfo *line = info->TextLinesInfo;
     for (int y = area.Top; y < area.Bottom; y++)
     {
-        if (!rowHasInk(rows, area, y)) continue;
+        if (!inkRows[y - area.Top]) continue;
         XRect lineArea = area;
         lineArea.Top = y;
-        while (y < area.Bottom && rowHasInk(rows, area, y)) y++;
+        while (y < area.Bottom && inkRows[y - area.Top]) y++;
         lineArea.Bottom = y;
         line->Region = lineArea;
         line->bBgWhite = 1;
@@ -156,6 +158,7 @@ XTextInfo *WT_ExtractInfo(unsigned char **rows, uint32_t imgWidth, uint32_t imgH
         }
         line++;
     }
+    free(inkRows);
     return info;
 }
 
