@@ -188,11 +188,14 @@ namespace Weldania.Video.Subtitles.SubRecog
             }
 
             double threshold = this.Threshold;
+            // Only complete 1600-sample buckets are judged; a partly filled last bucket waits for
+            // the next frame unless finished.
+            int completeCount = finished ? _audioData.Count : _pcmData.Count / 1600;
             //扫描新接收到的信道数据信息
             while (true)
             {
                 //没有新的完整数据
-                if (_lastDetectIdx >= _audioData.Count) break;
+                if (_lastDetectIdx >= completeCount) break;
                 double val = _audioData[_lastDetectIdx];
                 if (val > threshold)
                 {
@@ -223,7 +226,7 @@ namespace Weldania.Video.Subtitles.SubRecog
                     for (int i = 0; i < 10; i++)
                     {
                         int idx = i + _lastDetectIdx + 1;
-                        if (idx >= _audioData.Count) break;
+                        if (idx >= completeCount) break;
                         double val2 = _audioData[idx];
                         if (val2 >= threshold) break;
                         invalidCount++;

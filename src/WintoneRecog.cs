@@ -209,8 +209,11 @@ namespace Weldania.Video.Subtitles.SubRecog
                             line += " ";
                         }
                     }
-                    // Indexing throws if a character has no nonzero candidate.
-                    line += currChar.Candidates[0];
+                    // A character with no nonzero candidate adds nothing.
+                    if (currChar.Candidates.Length > 0)
+                    {
+                        line += currChar.Candidates[0];
+                    }
                 }
                 list.Add(line);
             }

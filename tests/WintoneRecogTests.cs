@@ -62,6 +62,9 @@ namespace Weldania.Video.Subtitles.SubRecog.Tests
             }));
             // 识别区域之外的字符不被识别
             Assert.Equal(new[] { "###" }, Read(0, 0, 36, 25));
+            // 没有候选编码的字符不计入结果, 也不中止整幅图像
+            Assert.Equal(new[] { "## ##", "## #" }, Read(0, 0, Width, Height, info =>
+                ((XCharInfo*)((XTextInfo*)info)->TextLinesInfo->chars)[1].wCandidate[0] = 0));
         }
     }
 }
