@@ -210,9 +210,10 @@ namespace Weldania.Video.Subtitles.SubRecog
                         }
                     }
                     // A character with no nonzero candidate adds nothing.
-                    if (currChar.Candidates.Length > 0)
+                    var candidates = currChar.Candidates;
+                    if (candidates.Length > 0)
                     {
-                        line += currChar.Candidates[0];
+                        line += candidates[0];
                     }
                 }
                 list.Add(line);
