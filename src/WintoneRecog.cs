@@ -133,9 +133,7 @@ namespace Weldania.Video.Subtitles.SubRecog
         /// </summary>
         public static unsafe XCharInfo[] GetChars(XTextLineInfo* line)
         {
-             byte* p = line->chars;
-
-            XCharInfo* c = (XCharInfo*)p;
+            XCharInfo* c = (XCharInfo*)line->chars;
             var list = new List<XCharInfo>();
             for (int i = 0; i < line->nChars; i++)
             {

@@ -162,7 +162,7 @@ namespace Weldania.Video.Subtitles.SubRecog
             IsRecoging = true;
 
             //开始识别
-            int lid = STC_BeginReco(Session, lang == "CN" ? STC_LANG_MANDARIN : STC_LANG_ENGLISH, STC_GENDER_DEFAULT, STC_RECOMODE_DEFAULT);
+            STC_BeginReco(Session, lang == "CN" ? STC_LANG_MANDARIN : STC_LANG_ENGLISH, STC_GENDER_DEFAULT, STC_RECOMODE_DEFAULT);
             //推送数据
             fixed (byte* b = data)
             {
@@ -186,7 +186,7 @@ namespace Weldania.Video.Subtitles.SubRecog
             InitSession();
 
             //开始翻译
-            IntPtr pTxt = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(txt);
+            IntPtr pTxt = Marshal.StringToHGlobalAnsi(txt);
             string rtv = null;
 
             // Output is limited to 1024 bytes read back as ANSI text; a nonzero error code gives
@@ -255,7 +255,7 @@ namespace Weldania.Video.Subtitles.SubRecog
             {
                 if (nMsgLen > 0)
                 {
-                    string s = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pMsg);
+                    string s = Marshal.PtrToStringAnsi(pMsg);
                     IsRecoging = false;
                     Result = s;
                 }
