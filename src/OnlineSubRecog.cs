@@ -390,20 +390,20 @@ namespace Weldania.Video.Subtitles.SubRecog
                 SubtitleInfo sub = null;
                 lock (_subtitles)
                 {
-                    foreach (var subBeRecog in _subtitles)
+                    foreach (var subBeTranslated in _subtitles)
                     {
                         //如果已经识别未翻译 并且不在翻译状态
-                        if (subBeRecog.IsRecognized && !subBeRecog.IsTranslated && !subBeRecog.IsTranslating)
+                        if (subBeTranslated.IsRecognized && !subBeTranslated.IsTranslated && !subBeTranslated.IsTranslating)
                         {
-                            if (string.IsNullOrEmpty(subBeRecog.Text))
+                            if (string.IsNullOrEmpty(subBeTranslated.Text))
                             {
-                                subBeRecog.TextTranslated = string.Empty;
-                                subBeRecog.IsTranslated = true;
+                                subBeTranslated.TextTranslated = string.Empty;
+                                subBeTranslated.IsTranslated = true;
                                 continue;
                             }
                             else
                             {
-                                sub = subBeRecog;
+                                sub = subBeTranslated;
                                 sub.IsTranslating = true;
                                 break;
                             }

@@ -42,7 +42,7 @@ namespace Weldania.Video.Subtitles.SubRecog
         #region SimuTalk dll
 
         [DllImport("SimuTalk.dll")]
-        private static extern int STC_Init(IntPtr patam, int paramLen);
+        private static extern int STC_Init(IntPtr param, int paramLen);
         [DllImport("SimuTalk.dll")]
         private static extern int STC_SetUserId(IntPtr session,
                                        [MarshalAs(UnmanagedType.LPStr)] String userId);
